@@ -10,12 +10,12 @@ using Ionic.BZip2;
 namespace FaceDetection
 {
     /// <summary>
-    /// Turns the labelled photo collection into eye-aligned face crops under Images\Positives, one
+    /// Turns the labelled photo collection into eye-aligned face crops under Images/Positives, one
     /// JPEG per accepted ground-truth file.
     /// </summary>
     internal static class Converter
     {
-        private const string OutputPath = @"Images\Positives";
+        private static readonly string OutputPath = Path.Combine("Images", "Positives");
 
         public static void Convert(string inputPath)
         {

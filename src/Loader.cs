@@ -61,7 +61,7 @@ namespace FaceDetection
 
         public static int PositivesCount()
         {
-            return Directory.EnumerateFiles("Images\\Positives").Count();
+            return Directory.EnumerateFiles(Path.Combine("Images", "Positives")).Count();
         }
 
         public List<byte[]> GetNegatives()
@@ -72,19 +72,19 @@ namespace FaceDetection
         private List<byte[]> LoadAllPositives()
         {
             Console.WriteLine("Loading positives...");
-            return Directory.EnumerateFiles("Images\\Positives").Select(filename => LoadPositive(filename)).ToList();
+            return Directory.EnumerateFiles(Path.Combine("Images", "Positives")).Select(filename => LoadPositive(filename)).ToList();
         }
 
         private List<byte[]> LoadAllNegatives()
         {
             Console.WriteLine("Loading negatives...");
 
-            var negativesEnumerable1 = Directory.EnumerateFiles("Images\\Negatives")
+            var negativesEnumerable1 = Directory.EnumerateFiles(Path.Combine("Images", "Negatives"))
                 .SelectMany(filename => LoadNegatives(filename, includeFull: true));
 
             // Positive images only supply negatives at scales of at least twice the window, so a
             // crop never covers most of the face.
-            var negativesEnumerable2 = Directory.EnumerateFiles("Images\\Positives")
+            var negativesEnumerable2 = Directory.EnumerateFiles(Path.Combine("Images", "Positives"))
                 .SelectMany(filename => LoadNegatives(filename, includeFull: false));
 
             return negativesEnumerable1.Concat(negativesEnumerable2).ToList();
@@ -308,9 +308,9 @@ namespace FaceDetection
             var result = new byte[bitmap.Width * bitmap.Height];
             for (int i = 0; i < bytes.Length; i += 4)
             {
-                // Luma weights 0.299, 0.587 and 0.114 are applied to bytes 1, 2 and 3 of each
-                // pixel.
-                result[i / 4] = (byte)Math.Round(0.299 * bytes[i + 1] + 0.587 * bytes[i + 2] + 0.114 * bytes[i + 3]);
+                // Each pixel is stored blue, green, red, unused; luma weights 0.299, 0.587 and 0.114
+                // go to red, green and blue.
+                result[i / 4] = (byte)Math.Round(0.299 * bytes[i + 2] + 0.587 * bytes[i + 1] + 0.114 * bytes[i]);
             }
 
             return result;

@@ -55,7 +55,7 @@ namespace FaceDetection
 
             // Writes one table per setup, 12 setups, each value divided by 30.
             for (int i = 0; i < 12; i++)
-                using (StreamWriter writer = new StreamWriter(String.Format(@"D:\{0:00}.txt", i)))
+                using (StreamWriter writer = new StreamWriter(String.Format("{0:00}.txt", i)))
                     for (int j = 0; j < 40; j++)
                         writer.WriteLine("{0:0.00000}\t{1:0.00000}\t{2:0.00000}\t{3:0.00000}\t{4:0.00000}\t{5:0.00000}",
                             valid[i, j] / 30, validRelative[i, j] / 30,
@@ -82,9 +82,9 @@ namespace FaceDetection
                 {
                     string line = reader.ReadLine();
 
-                    // An empty log stops the whole scan, not just that file.
+                    // An empty log, of a run that has only just begun, is passed over.
                     if (String.IsNullOrEmpty(line))
-                        break;
+                        continue;
 
                     iter = line;
                 }
@@ -126,20 +126,21 @@ namespace FaceDetection
 
             Evaluator evaluator = new Evaluator(new Loader(true), 0, true);
             var sets = evaluator.CreateScoutingMatrix(networks).ToList();
+            int positivesCount = Loader.PositivesCount();
 
             for (int alt = 0; alt < 12; alt++)
             {
                 int correct = 0;
 
-                // The first 1994 rows of the scouting matrix count as correct hits, the rest as
-                // wrong ones, per network column.
-                for (int i = 0; i < 1994; i++)
+                // The rows of the positives come first in the scouting matrix and count as correct
+                // hits, the rest as wrong ones, per network column.
+                for (int i = 0; i < positivesCount; i++)
                     if (sets[i][alt] == '1')
                         correct++;
 
                 int wrong = 0;
 
-                for (int i = 1994; i < sets.Count; i++)
+                for (int i = positivesCount; i < sets.Count; i++)
                     if (sets[i][alt] == '1')
                         wrong++;
 

@@ -84,6 +84,7 @@ namespace FaceDetection
             Func<NeatGenomeFactory>[] factories = Common.GetFactories();
             Func<IGenomeDecoder<NeatGenome, IBlackBox>>[] decoders = Common.GetDecoders();
             loader = new Loader(true);
+            Directory.CreateDirectory("Log");
 
             Console.WriteLine();
 

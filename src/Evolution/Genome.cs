@@ -54,15 +54,16 @@ namespace FaceDetection.Evolution
         {
             int iter = 0;
 
-            // Attempts with to.Depth >= from.Depth do not count toward the 5, so a genome with no
+            // Attempts with to.Depth <= from.Depth do not count toward the 5, so a genome with no
             // valid pair never returns.
             while (iter < 5)
             {
                 NodeGene from = nodes.GetRandom(random);
                 NodeGene to = nodes.GetRandom(random);
 
-                // Links must go from deeper to shallower depth, so the network has no cycles.
-                if (to.Depth >= from.Depth)
+                // Links must go from shallower to deeper depth, so the network has no cycles and
+                // fires each link's source before its target.
+                if (to.Depth <= from.Depth)
                     continue;
 
                 if (links.InsertSorted(factory.CreateLink(from, to)))
@@ -113,8 +114,9 @@ namespace FaceDetection.Evolution
                 }
             }
 
-            // Nodes come only from the fitter parent; links are shared objects, not copies.
-            return new Genome(first.nodes.ToList(), links);
+            // Nodes come only from the fitter parent; links are copies, so the child's mutations
+            // leave its parents alone.
+            return new Genome(first.nodes.ToList(), links.Select(l => new LinkGene(l.Id, l.From, l.To) { Weight = l.Weight, IsEnabled = l.IsEnabled, IsMutable = l.IsMutable }).ToList());
         }
 
         public Network CreateNetwork()

@@ -1,9 +1,11 @@
+using System;
+
 namespace FaceDetection.Evolution
 {
     /// <summary>
-    /// Link gene identified by Id; Weight, IsEnabled and IsMutable do not affect equality.
+    /// Link gene identified by Id; Weight, IsEnabled and IsMutable do not affect equality or order.
     /// </summary>
-    public sealed class LinkGene
+    public sealed class LinkGene : IComparable<LinkGene>
     {
         private readonly int id;
         private readonly NodeGene from, to;
@@ -50,6 +52,11 @@ namespace FaceDetection.Evolution
         public override int GetHashCode()
         {
             return id;
+        }
+
+        public int CompareTo(LinkGene other)
+        {
+            return id.CompareTo(other.id);
         }
     }
 }

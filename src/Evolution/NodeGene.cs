@@ -3,9 +3,9 @@ using System;
 namespace FaceDetection.Evolution
 {
     /// <summary>
-    /// Node gene identified solely by Id; equality and hashing use only Id.
+    /// Node gene identified solely by Id; equality, hashing and order use only Id.
     /// </summary>
-    public sealed class NodeGene
+    public sealed class NodeGene : IComparable<NodeGene>
     {
         private readonly int id;
         private readonly NodeType type;
@@ -51,6 +51,11 @@ namespace FaceDetection.Evolution
         public override int GetHashCode()
         {
             return id;
+        }
+
+        public int CompareTo(NodeGene other)
+        {
+            return id.CompareTo(other.id);
         }
     }
 }

@@ -48,7 +48,8 @@ namespace FaceDetection.Evolution
 
         /// <summary>
         /// Shares genome slots between clusters in proportion to fitness, using the largest
-        /// remainder for leftovers.
+        /// remainder for leftovers, fills each cluster's slots with its best elitePart and with
+        /// children bred from it, then scores the new generation.
         /// </summary>
         public void AdvanceEpoch()
         {
@@ -71,18 +72,43 @@ namespace FaceDetection.Evolution
 
             foreach (int index in remainder.OrderByDescending(t => t.Item1).Select(t => t.Item2).Take(left))
                 numberOfGenomes[index]++;
+
+            var next = new List<Genome>();
+            for (int i = 0; i < clusters.Count; i++)
+            {
+                List<Genome> members = genomes.Where(g => g.Cluster == clusters[i]).OrderByDescending(g => g.Fitness).ToList();
+                int elites = Math.Min(numberOfGenomes[i], (int)Math.Ceiling(members.Count * elitePart));
+                next.AddRange(members.Take(elites));
+
+                // A child is a crossover of two members at crossoverRate, else a copy of one; each
+                // mutation then happens at mutateRate.
+                for (int n = elites; n < numberOfGenomes[i]; n++)
+                {
+                    Genome parent = members.GetRandom(random);
+                    Genome child = Genome.Crossover(parent, random.NextDouble() < crossoverRate ? members.GetRandom(random) : parent, random);
+                    if (random.NextDouble() < mutateRate)
+                        child.AddNode(factory, random);
+                    if (random.NextDouble() < mutateRate)
+                        child.AddLink(factory, random);
+                    child.MutateWeights(mutateRate, 1, random);
+                    next.Add(child);
+                }
+            }
+
+            genomes.Clear();
+            genomes.AddRange(next);
+            EndEpoch();
         }
 
         /// <summary>
-        /// Reclusters and refreshes cluster fitness before genomes are re-evaluated, so cluster
-        /// fitness uses the previous scores.
+        /// Reclusters and scores the genomes, then moves each cluster's center and refreshes its
+        /// fitness from the new scores.
         /// </summary>
         public void EndEpoch()
         {
             clusterer.UpdateClusters(clusters, genomes);
-
-            foreach (Cluster cluster in clusters)
-                cluster.CalculateFitness();
+            // A cluster left without genomes is dropped; UpdateClusters splits a new one off later.
+            clusters.RemoveAll(c => genomes.All(g => g.Cluster != c));
 
             // Negative infinity start ensures the first genome sets BestNetwork even with negative
             // fitness.
@@ -99,6 +125,12 @@ namespace FaceDetection.Evolution
                     BestFitness = genome.Fitness;
                     BestNetwork = network;
                 }
+            }
+
+            foreach (Cluster cluster in clusters)
+            {
+                cluster.CalculateCenter();
+                cluster.CalculateFitness();
             }
 
             AverageFitness = genomes.Average(g => g.Fitness);

@@ -75,9 +75,8 @@ namespace FaceDetection.Neural
 
         public IEnumerable<double> GetOutputs()
         {
-            // This loop yields outputsCount + 1 values, starting one node before the last
-            // outputsCount nodes.
-            for (int i = nodes.Count - this.outputsCount - 1; i < this.nodes.Count; i++)
+            // Outputs are the deepest nodes, so they are the last outputsCount nodes.
+            for (int i = nodes.Count - this.outputsCount; i < this.nodes.Count; i++)
             {
                 yield return this.nodes[i].Output;
             }
