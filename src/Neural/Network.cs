@@ -67,6 +67,12 @@ namespace FaceDetection.Neural
 
         public void CalculateOutputs()
         {
+            // Inputs come first; every later node's sum starts afresh each pass.
+            foreach (var node in this.nodes.Skip(this.inputsCount))
+            {
+                node.Input = 0;
+            }
+
             foreach (var node in this.nodes)
             {
                 node.Activate();

@@ -3,8 +3,8 @@ using System.Collections.Generic;
 namespace FaceDetection.Neural
 {
     /// <summary>
-    /// Feed-forward node: Input accumulates weighted outputs from upstream nodes and is cleared once
-    /// the node has fired, so no value carries over to the next pass.
+    /// Feed-forward node: Input accumulates weighted outputs from upstream nodes, so Input must be
+    /// reset before each pass or earlier values carry over.
     /// </summary>
     public abstract class Node
     {
@@ -31,7 +31,6 @@ namespace FaceDetection.Neural
             // Output is computed once, then pushed to every linked node; activation order must
             // follow depth.
             Output = CalculateOutput();
-            Input = 0;
 
             foreach (Link link in links)
                 link.Node.Input += link.Weight * Output;
