@@ -107,8 +107,6 @@ namespace FaceDetection.Evolution
         public void EndEpoch()
         {
             clusterer.UpdateClusters(clusters, genomes);
-            // A cluster left without genomes is dropped; UpdateClusters splits a new one off later.
-            clusters.RemoveAll(c => genomes.All(g => g.Cluster != c));
 
             // Negative infinity start ensures the first genome sets BestNetwork even with negative
             // fitness.

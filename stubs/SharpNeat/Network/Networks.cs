@@ -102,7 +102,8 @@ namespace SharpNeat.Network
     /// <summary>
     /// Feed-forward network that fires its nodes in dependency order: the bias node gives 1, an
     /// input node its input signal, and every other node its function of the weighted sum of its
-    /// sources. Inputs and outputs are the Input and Output nodes in node list order.
+    /// sources. Inputs and outputs are the Input and Output nodes in node list order, as many as the
+    /// definition gives.
     /// </summary>
     internal sealed class FastAcyclicNetwork : IBlackBox
     {
@@ -137,8 +138,8 @@ namespace SharpNeat.Network
             this.inputNodes = Enumerable.Range(0, nodes.Count).Where(i => nodes[i].NodeType == NodeType.Input).ToArray();
             this.outputNodes = Enumerable.Range(0, nodes.Count).Where(i => nodes[i].NodeType == NodeType.Output).ToArray();
             this.values = new double[nodes.Count];
-            InputSignalArray = new double[this.inputNodes.Length];
-            OutputSignalArray = new double[this.outputNodes.Length];
+            InputSignalArray = new double[definition.InputNodeCount];
+            OutputSignalArray = new double[definition.OutputNodeCount];
 
             // Depth-first, every node is placed after all its sources; bias and input nodes are set,
             // not fired.
