@@ -106,6 +106,11 @@ namespace SharpNeat.Decoders.HyperNeat
             return connections;
         }
 
+        internal static double Distance(double[] first, double[] second)
+        {
+            return Math.Sqrt(first.Zip(second, (a, b) => (a - b) * (a - b)).Sum());
+        }
+
         private sealed class DistanceMappingFunction : INodeSetMappingFunction
         {
             private readonly double? maximumDistance;
@@ -119,7 +124,7 @@ namespace SharpNeat.Decoders.HyperNeat
             {
                 return from tgt in tgtNodeSet.NodeList
                        from src in srcNodeSet.NodeList
-                       where this.maximumDistance == null || Math.Sqrt(src._position.Zip(tgt._position, (a, b) => (a - b) * (a - b)).Sum()) <= this.maximumDistance
+                       where this.maximumDistance == null || Distance(src._position, tgt._position) <= this.maximumDistance
                        select new SubstrateConnection(src, tgt);
             }
 
@@ -201,7 +206,7 @@ namespace SharpNeat.Decoders.HyperNeat
             var inputs = source.Concat(target).ToList();
             if (lengthCppnInput)
             {
-                inputs.Add(Math.Sqrt(source.Zip(target, (a, b) => (a - b) * (a - b)).Sum()));
+                inputs.Add(NodeSetMapping.Distance(source, target));
             }
 
             inputs.CopyTo(cppn.InputSignalArray);
