@@ -149,6 +149,7 @@ namespace FaceDetection
                     new PointF(original.Width, original.Height)
                 };
                 matrix.TransformPoints(points);
+                matrix.Dispose();
 
                 // Growth factors of the bounding box after rotation, so the rotated canvas holds
                 // the whole image without clipping.
@@ -167,9 +168,13 @@ namespace FaceDetection
                     graphics.TranslateTransform(-original.Width / 2, -original.Height / 2, MatrixOrder.Append);
                     graphics.RotateTransform((float)angle, MatrixOrder.Append);
                     graphics.TranslateTransform(rotated.Width / 2, rotated.Height / 2, MatrixOrder.Append);
-                    graphics.DrawImage(new Bitmap(original), Point.Empty);
+                    using (var copy = new Bitmap(original))
+                    {
+                        graphics.DrawImage(copy, Point.Empty);
+                    }
 
-                    inverse = graphics.Transform.Clone();
+                    // The getter hands back a copy of the transform.
+                    inverse = graphics.Transform;
                     inverse.Invert();
                 }
             }
@@ -199,9 +204,9 @@ namespace FaceDetection
                     int halfWindow = fullWindow / 2;
                     var bytes = GetBitmapBytes(scaled);
 
-                    for (int y = 0; y + windowSize < height; y++)
+                    for (int y = 0; y + windowSize <= height; y++)
                     {
-                        for (int x = 0; x + windowSize < width; x++)
+                        for (int x = 0; x + windowSize <= width; x++)
                         {
                             var point = new[] { new Point((int)(x * scale) + halfWindow,
                                                           (int)(y * scale) + halfWindow) };
@@ -233,9 +238,10 @@ namespace FaceDetection
             }
             if (angle != null)
             {
-                // Only the rotated canvas is owned here; the unrotated case reuses the caller's
-                // image.
+                // Only the rotated canvas and its inverse transform are owned here; the unrotated
+                // case reuses the caller's image.
                 rotated.Dispose();
+                inverse.Dispose();
             }
             Console.WriteLine();
         }
@@ -259,9 +265,9 @@ namespace FaceDetection
                     {
                         var bytes = GetBitmapBytes(scaled);
                         // Windows step by half a window, so neighbouring crops overlap by half.
-                        for (int y = 0; y + windowSize < height; y += windowSize / 2)
+                        for (int y = 0; y + windowSize <= height; y += windowSize / 2)
                         {
-                            for (int x = 0; x + windowSize < width; x += windowSize / 2)
+                            for (int x = 0; x + windowSize <= width; x += windowSize / 2)
                             {
                                 yield return ProcessBytes(bytes, scaled.Width, x, y);
                             }
@@ -284,12 +290,14 @@ namespace FaceDetection
                 graphics.CompositingQuality = CompositingQuality.HighQuality;
                 graphics.SmoothingMode = SmoothingMode.HighQuality;
 
-                var attributes = new ImageAttributes();
-                // Mirrored wrap stops bicubic sampling from pulling in dark edge pixels.
-                attributes.SetWrapMode(WrapMode.TileFlipXY);
+                using (var attributes = new ImageAttributes())
+                {
+                    // Mirrored wrap stops bicubic sampling from pulling in dark edge pixels.
+                    attributes.SetWrapMode(WrapMode.TileFlipXY);
 
-                graphics.DrawImage(bitmap, new Rectangle(0, 0, width, height),
-                                   0, 0, bitmap.Width, bitmap.Height, GraphicsUnit.Pixel, attributes);
+                    graphics.DrawImage(bitmap, new Rectangle(0, 0, width, height),
+                                       0, 0, bitmap.Width, bitmap.Height, GraphicsUnit.Pixel, attributes);
+                }
             }
             return scaled;
         }

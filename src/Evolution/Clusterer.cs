@@ -61,9 +61,13 @@ namespace FaceDetection.Evolution
                     cluster.Clear();
                 foreach (var genome in genomes)
                     genome.Cluster.Add(genome);
+                // Each center moves to the mean of its members, so the next pass refines the split.
+                foreach (var cluster in clusters)
+                    cluster.CalculateCenter();
 
-                // When the cluster count falls short, the genome farthest from its own center is
-                // split off to start a new cluster.
+                // A cluster left with no members is dropped. When the cluster count falls short,
+                // the genome farthest from its own center is split off to start a new cluster.
+                clusters.RemoveAll(c => genomes.All(g => g.Cluster != c));
                 if (clusters.Count != this.clustersCount)
                 {
                     Genome worst = genomes.MinBy(g => -Vector.Distance(g, g.Cluster.Center));

@@ -20,8 +20,11 @@ namespace FaceDetection.Tests
         [Fact]
         public void ConvNetworkComputesFiltersThenOutput()
         {
-            var genome = Common.GetFactories()[0]().CreateGenomeList(1)[0];
-            var box = Common.GetDecoders()[0]().Decode(genome);
+            var decoder = Common.GetDecoders()[0]();
+            // Random weights often saturate the output; of fifty genomes, the first whose output
+            // follows the window is taken.
+            var genome = Common.GetFactories()[0]().CreateGenomeList(50).First(g => Answer(decoder.Decode(g), Window) != Answer(decoder.Decode(g), Window.Select(v => 1 - v).ToArray()));
+            var box = decoder.Decode(genome);
 
             // Filter k (input node k + 1) covers the 4x4 block at row 4 * (k / 5), column 4 * (k % 5);
             // the output takes the filters through their connection weights.
@@ -36,7 +39,6 @@ namespace FaceDetection.Tests
             }
 
             Assert.Equal(sigmoid.Calculate(sum, null), Answer(box, Window), 12);
-            Assert.NotEqual(Answer(box, Window), Answer(box, Window.Select(v => 1 - v).ToArray()));
         }
 
         [Fact]

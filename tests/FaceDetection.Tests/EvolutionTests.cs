@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using FaceDetection.Evolution;
 using Xunit;
@@ -55,6 +56,37 @@ namespace FaceDetection.Tests
             Genome.Crossover((Genome)first, (Genome)second, random).MutateWeights(1, 1, random);
 
             Assert.Equal(weights, new[] { first, second }.Select(v => Enumerable.Range(0, v.Count).Select(v.GetWeight).ToList()));
+        }
+
+        [Fact]
+        public void ClustersFollowTheMeanOfTheirMembers()
+        {
+            var random = new Random(1);
+            var factory = new GeneFactory(1, 1);
+            var genomes = Enumerable.Range(0, 20).Select(i => new Genome(factory, random)).OrderBy(g => ((IVector)g).GetWeight(0)).ToList();
+            // Seeded at the two lowest weights, the second cluster first takes every genome but one.
+            var clusters = new List<Cluster> { new Cluster(genomes[0]), new Cluster(genomes[1]) };
+
+            new Clusterer(2).UpdateClusters(clusters, genomes);
+
+            Assert.Same(genomes[0].Cluster, genomes[1].Cluster);
+            Assert.NotSame(genomes[0].Cluster, genomes[19].Cluster);
+        }
+
+        [Fact]
+        public void ClusterLeftEmptyIsReplacedByTheFarthestGenome()
+        {
+            var random = new Random(1);
+            var factory = new GeneFactory(1, 1);
+            var genomes = Enumerable.Range(0, 40).Select(i => new Genome(factory, random)).Where(g => ((IVector)g).GetWeight(0) > 1).ToList();
+            // Two clusters on the same genome: the first of them takes all of its neighbours, and the
+            // emptied one, centred at zero, is nearer none of these genomes.
+            var clusters = new List<Cluster> { new Cluster(genomes[0]), new Cluster(genomes[1]), new Cluster(genomes[1]) };
+
+            new Clusterer(3).UpdateClusters(clusters, genomes);
+
+            Assert.Equal(3, clusters.Count);
+            Assert.All(clusters, c => Assert.Contains(genomes, g => g.Cluster == c));
         }
 
         [Fact]

@@ -170,12 +170,12 @@ namespace FaceDetection.Tests
                 string output = CaptureOutput(() => Program.Main(new[] { "windows", "image.png" }));
 
                 var windows = Regex.Matches(output, @"(\d+) \{X=(-?\d+),Y=(-?\d+),Width=(\d+),Height=(\d+)\}").Select(m => m.Groups.Values.Skip(1).Select(g => int.Parse(g.Value)).ToArray()).ToList();
-                // Unrotated, level 0 has 28x28 windows of 20 pixels; then come smaller scales, then the
+                // Unrotated, level 0 has 29x29 windows of 20 pixels; then come smaller scales, then the
                 // passes at +20 and -20 degrees.
                 Assert.Equal(new[] { 0, 0, 0, 20, 20 }, windows[0]);
-                Assert.Equal(28 * 28, windows.TakeWhile(w => w[0] == 0).Count());
+                Assert.Equal(29 * 29, windows.TakeWhile(w => w[0] == 0).Count());
                 Assert.Contains(windows, w => w[0] == 4 && w[3] > 20);
-                Assert.True(windows.Count(w => w[0] == 0) > 28 * 28);
+                Assert.True(windows.Count(w => w[0] == 0) > 29 * 29);
                 Assert.Equal(3, Regex.Matches(output, "°").Count);
             }
         }

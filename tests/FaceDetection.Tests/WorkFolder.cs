@@ -10,7 +10,7 @@ namespace FaceDetection.Tests
     /// <summary>
     /// A new temporary folder, made the working folder, holding Log/ and Images/; given a count, it
     /// holds that many 20x20 noise images as positives and one 430x430 noise image as negatives
-    /// (1681 windows at the first scale).
+    /// (1764 windows at the first scale).
     /// </summary>
     internal sealed class WorkFolder : IDisposable
     {
