@@ -147,12 +147,12 @@ namespace SharpNeat.Genomes.Neat
             return new NeatGenome(_activationFnLibrary, nodes, connections);
         }
 
-        private bool MutateWeights(NeatGenome genome)
+        private void MutateWeights(NeatGenome genome)
         {
             var connections = genome.ConnectionList;
             if (connections.Count == 0)
             {
-                return false;
+                return;
             }
 
             // One connection always changes, every other one by chance.
@@ -164,8 +164,6 @@ namespace SharpNeat.Genomes.Neat
                     connections[i].Weight = ClampWeight(connections[i].Weight + this.gaussian.NextSample(0, 1));
                 }
             }
-
-            return true;
         }
 
         /// <summary>
