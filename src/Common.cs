@@ -1,6 +1,7 @@
 namespace FaceDetection
 {
     using System;
+    using System.Collections.Generic;
     using System.IO;
     using System.Linq;
     using System.Xml;
@@ -153,26 +154,26 @@ namespace FaceDetection
         private static IGenomeDecoder<NeatGenome, IBlackBox> CreateHyperNeatDecoder(int from, int span, int offset, bool withHidden2)
         {
             var nodeSetInput = new SubstrateNodeSet();
+            var nodeSetOutput = new SubstrateNodeSet();
             var nodeSetHidden1 = new SubstrateNodeSet();
             var nodeSetHidden2 = new SubstrateNodeSet();
-            var nodeSetOutput = new SubstrateNodeSet();
-            // Maps pixel indices 0..19 onto -1..1: offset2 is 9.5, so x = 0 gives -1 and x = 19
+            // Maps pixel indices 0..19 onto -1..1: center is 9.5, so x = 0 gives -1 and x = 19
             // gives 1.
-            double offset2 = (WindowSize - 1) / 2.0;
+            double center = (WindowSize - 1) / 2.0;
             uint id = 1;
             for (int y = 0; y < WindowSize; y++)
             {
                 for (int x = 0; x < WindowSize; x++)
                 {   
-                    nodeSetInput.NodeList.Add(new SubstrateNode(id++, new[] { (x - offset2) / offset2, (y - offset2) / offset2, -1.0 }));
+                    nodeSetInput.NodeList.Add(new SubstrateNode(id++, new[] { (x - center) / center, (y - center) / center, -1.0 }));
                 }
             }
 
-            nodeSetHidden1.NodeList.Add(new SubstrateNode(id++, new[] { 0.0, 0.0, 1.0 }));
+            nodeSetOutput.NodeList.Add(new SubstrateNode(id++, new[] { 0.0, 0.0, 1.0 }));
 
             // Without the second hidden layer the first hidden grid sits at z = 0, midway between
             // input and output.
-            double hide = withHidden2 ? -1.0 / 3.0 : 0.0;
+            double hiddenZ = withHidden2 ? -1.0 / 3.0 : 0.0;
             // For an even span the hidden node is shifted half a pixel so it sits at the centre of
             // its window rather than on a pixel.
             double half = span % 2 == 0 ? 0.5 : 0.0;
@@ -183,7 +184,7 @@ namespace FaceDetection
             {
                 for (int x = from; x < WindowSize; x += offset)
                 {
-                    nodeSetHidden2.NodeList.Add(new SubstrateNode(id++, new[] { (x + half - offset2) / offset2, (y + half - offset2) / offset2, hide }));
+                    nodeSetHidden1.NodeList.Add(new SubstrateNode(id++, new[] { (x + half - center) / center, (y + half - center) / center, hiddenZ }));
                 }
             }
 
@@ -191,25 +192,25 @@ namespace FaceDetection
             {
                 for (int x = -1; x <= 1; x++)
                 {
-                    nodeSetOutput.NodeList.Add(new SubstrateNode(id++, new[] { x, y, 1.0 / 3.0 }));
+                    nodeSetHidden2.NodeList.Add(new SubstrateNode(id++, new[] { x, y, 1.0 / 3.0 }));
                 }
             }
 
             // Set indices used by the mappings below: 0 input, 1 output, 2 first hidden, 3 second
             // hidden.
-            var nodeSets = new System.Collections.Generic.List<SubstrateNodeSet> { nodeSetInput, nodeSetHidden1, nodeSetHidden2 };
+            var nodeSets = new List<SubstrateNodeSet> { nodeSetInput, nodeSetOutput, nodeSetHidden1 };
             // Each hidden node connects only to inputs within span/20 in each coordinate, i.e. a
             // local receptive field of about span pixels.
-            var mappings = new System.Collections.Generic.List<NodeSetMapping> { SharpNeat.Decoders.HyperNeat.NodeSetMapping.Create(0, 2, new AreaMappingFunction((double)span / WindowSize, (double)span / WindowSize)) };
+            var mappings = new List<NodeSetMapping> { NodeSetMapping.Create(0, 2, new AreaMappingFunction((double)span / WindowSize, (double)span / WindowSize)) };
             if (withHidden2)
             {
-                nodeSets.Add(nodeSetOutput);
-                mappings.Add(SharpNeat.Decoders.HyperNeat.NodeSetMapping.Create(2, 3, (double?)null));
-                mappings.Add(SharpNeat.Decoders.HyperNeat.NodeSetMapping.Create(3, 1, (double?)null));
+                nodeSets.Add(nodeSetHidden2);
+                mappings.Add(NodeSetMapping.Create(2, 3, (double?)null));
+                mappings.Add(NodeSetMapping.Create(3, 1, (double?)null));
             }
             else
             {
-                mappings.Add(SharpNeat.Decoders.HyperNeat.NodeSetMapping.Create(2, 1, (double?)null));
+                mappings.Add(NodeSetMapping.Create(2, 1, (double?)null));
             }
 
             var substrate = new Substrate(nodeSets, DefaultActivationFunctionLibrary.CreateLibraryNeat(SteepenedSigmoid.__DefaultInstance), 0, 0.1, 5, mappings);
