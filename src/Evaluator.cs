@@ -79,10 +79,10 @@ namespace FaceDetection
 
             // Both sides are scaled to [0, 1] and mixed by factor, so 0.5 weights faces and
             // non-faces equally whatever the set sizes.
-            var balancedNegativeFitness = this.factor * positiveFitness / positives.Count +
+            var balancedFitness = this.factor * positiveFitness / positives.Count +
                                           (1 - this.factor) * negativeFitness / negatives.Count;
 
-            return new FitnessInfo(balancedNegativeFitness * 100, null);
+            return new FitnessInfo(balancedFitness * 100, null);
         }
 
         public double CalculateError(IBlackBox box, byte[] inputs, double expected)

@@ -79,15 +79,15 @@ namespace FaceDetection
         {
             Console.WriteLine("Loading negatives...");
 
-            var negativesEnumerable1 = Directory.EnumerateFiles(Path.Combine("Images", "Negatives"))
+            var negativesFromNegatives = Directory.EnumerateFiles(Path.Combine("Images", "Negatives"))
                 .SelectMany(filename => LoadNegatives(filename, includeFull: true));
 
             // Positive images only supply negatives at scales of at least twice the window, so a
             // crop never covers most of the face.
-            var negativesEnumerable2 = Directory.EnumerateFiles(Path.Combine("Images", "Positives"))
+            var negativesFromPositives = Directory.EnumerateFiles(Path.Combine("Images", "Positives"))
                 .SelectMany(filename => LoadNegatives(filename, includeFull: false));
 
-            return negativesEnumerable1.Concat(negativesEnumerable2).ToList();
+            return negativesFromNegatives.Concat(negativesFromPositives).ToList();
         }
 
         private byte[] LoadPositive(string path)
@@ -426,13 +426,13 @@ namespace FaceDetection
         private void NormalizeHistogram(byte[] image)
         {
             var histogram = new int[256];
-            int width = 0;
+            int unmaskedCount = 0;
             for (int i = 0; i < image.Length; i++)
             {
                 if (!masked[i])
                 {
                     histogram[image[i]]++;
-                    width++;
+                    unmaskedCount++;
                 }
             }
 
@@ -448,7 +448,7 @@ namespace FaceDetection
             int min = cumulativeHistogram.Min();
             for (int i = 0; i < histogram.Length; i++)
             {
-                histogram[i] = (int)Math.Round((cumulativeHistogram[i] - min) / (width - (double)min) * 255);
+                histogram[i] = (int)Math.Round((cumulativeHistogram[i] - min) / (unmaskedCount - (double)min) * 255);
             }
 
             for (int i = 0; i < image.Length; i++)

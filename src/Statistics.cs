@@ -76,7 +76,7 @@ namespace FaceDetection
                 string name = Path.GetFileNameWithoutExtension(filename).Split(new[] { '_' })[0].TrimStart('0');
 
                 int alt = name.Length != 0 ? int.Parse(name) : 0;
-                string iter;
+                string firstLine;
 
                 using (StreamReader reader = new StreamReader(filename))
                 {
@@ -86,10 +86,10 @@ namespace FaceDetection
                     if (String.IsNullOrEmpty(line))
                         continue;
 
-                    iter = line;
+                    firstLine = line;
                 }
 
-                double test = double.Parse(iter.Split(new[] { '\t' })[4]);
+                double test = double.Parse(firstLine.Split(new[] { '\t' })[4]);
 
                 // best starts at 0, so a setup whose values are all zero or negative keeps a null
                 // file name.
