@@ -1,5 +1,3 @@
-using SharpNeat.Network;
-
 namespace FaceDetection.Neural
 {
     /// <summary>
