@@ -80,7 +80,7 @@ namespace FaceDetection
             // Both sides are scaled to [0, 1] and mixed by factor, so 0.5 weights faces and
             // non-faces equally whatever the set sizes.
             var balancedFitness = this.factor * positiveFitness / positives.Count +
-                                          (1 - this.factor) * negativeFitness / negatives.Count;
+                                  (1 - this.factor) * negativeFitness / negatives.Count;
 
             return new FitnessInfo(balancedFitness * 100, null);
         }
